@@ -1,0 +1,6 @@
+namespace BriteRo.DirectShow
+{
+    public class FWUpdateThreadStarter
+    {
+    }
+}
