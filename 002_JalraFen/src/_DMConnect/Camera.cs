@@ -581,6 +581,19 @@ namespace BriteRo.DirectShow
                 DsError.ThrowExceptionForHR(rc);
             }
 
+            ISampleGrabber sampleGrabberInterface = (sampleGrabber_h264 as ISampleGrabber);
+
+            AMMediaType mediaType = new AMMediaType();
+            mediaType.majorType = MediaType.Video;
+            mediaType.subType = MediaSubType.RGB24;
+            mediaType.formatType = FormatType.VideoInfo;
+
+            rc = sampleGrabberInterface.SetMediaType(mediaType);
+            DsError.ThrowExceptionForHR(rc);
+
+            DsUtils.FreeAMMediaType(mediaType);
+            mediaType = null;
+
             // connect filters
             {
                 // elecard mpeg-push demux
@@ -598,13 +611,14 @@ namespace BriteRo.DirectShow
                 IPin pinColorSpaceConverterOutput = DsFindPin.ByDirection(colorSpaceConverter_h264, PinDirection.Output, 0);
 
                 // demux image size
-                AMMediaType mediaType = new AMMediaType();
+                mediaType = new AMMediaType();
                 rc = pinDemuxOutput.ConnectionMediaType(mediaType);
                 DsToString.AMMediaTypeToString(mediaType);
 
                 // connect filters
                 FilterGraphTools.ConnectFilters(graphBuilder, pinDemuxOutput, pinDecoderInput, false);
-                FilterGraphTools.ConnectFilters(graphBuilder, pinDecoderOutput, pinVMR9, true);
+                FilterGraphTools.ConnectFilters(graphBuilder, pinDecoderOutput, pinGrabberInput, false);
+                FilterGraphTools.ConnectFilters(graphBuilder, pinGrabberOutput, pinVMR9, true);
 
                 // demux image size after connection
                 mediaType = new AMMediaType();
@@ -621,6 +635,24 @@ namespace BriteRo.DirectShow
                 Marshal.ReleaseComObject(pinVMR9);
                 Marshal.ReleaseComObject(pinColorSpaceConverterInput);
                 Marshal.ReleaseComObject(pinColorSpaceConverterOutput);
+
+                // add frame grabber callback function to grab
+                mediaType = new AMMediaType();
+                rc = sampleGrabberInterface.GetConnectedMediaType(mediaType);
+                DsError.ThrowExceptionForHR(rc);
+
+                VideoInfoHeader info = (VideoInfoHeader)Marshal.PtrToStructure(mediaType.formatPtr, typeof(VideoInfoHeader));
+                int width = info.BmiHeader.Width;
+                int height = info.BmiHeader.Height;
+                int stride = width * (info.BmiHeader.BitCount / 8);
+
+                frameGrabber_h264 = new FrameGrabber(width, height, stride);
+
+                DsUtils.FreeAMMediaType(mediaType);
+                mediaType = null;
+
+                rc = sampleGrabberInterface.SetCallback(frameGrabber_h264, 1);
+                DsError.ThrowExceptionForHR(rc);
             }
         }
 
@@ -1128,7 +1160,7 @@ namespace BriteRo.DirectShow
                         Marshal.PtrToStructure(lpCurrImage, bmiHeader);
 
                         int headerSize = Marshal.SizeOf(bmiHeader.GetType());
-                        IntPtr scan0 = new IntPtr(lpCurrImage.ToInt32() + headerSize);
+                        IntPtr scan0 = new IntPtr(lpCurrImage.ToInt64() + headerSize);
 
                         ibmp = new Bitmap(bmiHeader.Width, bmiHeader.Height, (bmiHeader.BitCount / 8) * bmiHeader.Width,
                                             System.Drawing.Imaging.PixelFormat.Format32bppArgb,
