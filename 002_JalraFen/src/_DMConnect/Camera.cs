@@ -1168,6 +1168,7 @@ namespace BriteRo.DirectShow
                                         );
 
                         ibmp.RotateFlip(RotateFlipType.Rotate180FlipX);
+                        ibmp = new Bitmap(ibmp); // own copy of the pixels: lpCurrImage is freed below
                     }
                 }
                 catch (Exception ex)
