@@ -75,7 +75,7 @@ namespace DirectShowLib
     }
 
     // An output pin of a capture device, offering the device's modes.
-    internal class StreamPin : Pin, IAMStreamConfig
+    internal class StreamPin : Pin, IAMStreamConfig, ISpecifyPropertyPages
     {
         static StreamPin() { Com.Register(); }
 
@@ -111,6 +111,11 @@ namespace DirectShowLib
             Media.Copy(modes[iIndex], ppmt);
             Marshal.StructureToPtr(Media.Caps(modes[iIndex]), pSCC, false);
             return 0;
+        }
+
+        public int GetPages(out DsCAUUID pPages)
+        {
+            return PropertyPages.Get(PropertyPages.StreamFormat, out pPages);
         }
     }
 
@@ -177,6 +182,24 @@ namespace DirectShowLib
         internal virtual void Stop() { }
 
         internal virtual void Disconnected() { }
+    }
+
+    // A capture device's filter, which has a property page of its own.
+    internal class Device : Filter, ISpecifyPropertyPages
+    {
+        static Device() { Com.Register(); }
+
+        private readonly Guid page;
+
+        internal Device(Guid page, params Pin[] pins) : base(false, pins)
+        {
+            this.page = page;
+        }
+
+        public int GetPages(out DsCAUUID pPages)
+        {
+            return PropertyPages.Get(page, out pPages);
+        }
     }
 
     internal class Grabber : Filter, ISampleGrabber
@@ -251,7 +274,7 @@ namespace DirectShowLib
     }
 
     // The Video Mixing Renderer 9, windowless: it has no window to draw into here.
-    internal class Renderer : Filter, IVMRFilterConfig9, IVMRWindowlessControl9, IQualProp
+    internal class Renderer : Filter, IVMRFilterConfig9, IVMRWindowlessControl9, IQualProp, ISpecifyPropertyPages
     {
         static Renderer() { Com.Register(); }
 
@@ -309,6 +332,11 @@ namespace DirectShowLib
         internal override void Run() { running = true; }
 
         internal override void Stop() { running = false; }
+
+        public int GetPages(out DsCAUUID pPages)
+        {
+            return PropertyPages.Get(PropertyPages.Quality, out pPages);
+        }
     }
 
     // Finds the stream's output once it runs with its input connected; loses it when the input goes.
@@ -405,7 +433,7 @@ namespace DirectShowLib
         // The MonsterX Live camera: MJPEG on its first output, H.264 on its second.
         internal static Filter Camera()
         {
-            return new Filter(false,
+            return new Device(PropertyPages.VideoProcAmp,
                 new StreamPin("Capture",
                     Media.Video(MediaSubType.MJPG, 1280, 720, TimePerFrame),
                     Media.Video(MediaSubType.MJPG, 720, 480, TimePerFrame),
@@ -417,7 +445,24 @@ namespace DirectShowLib
 
         internal static Filter Microphone()
         {
-            return new Filter(false, new StreamPin("Capture", Media.Wave(2, 44100), Media.Wave(2, 48000), Media.Wave(1, 48000)));
+            return new Device(PropertyPages.AudioMixer, new StreamPin("Capture", Media.Wave(2, 44100), Media.Wave(2, 48000), Media.Wave(1, 48000)));
+        }
+    }
+
+    // The property pages of a filter or pin: the CLSID of its one page, in CoTaskMem that the caller frees.
+    internal static class PropertyPages
+    {
+        internal static readonly Guid VideoProcAmp = new Guid("71F96464-78F3-11D0-A18C-00A0C9118956");
+        internal static readonly Guid StreamFormat = new Guid("71F96467-78F3-11D0-A18C-00A0C9118956");
+        internal static readonly Guid AudioMixer = new Guid("2CA8CA52-3C3F-11D2-B73D-00C04FB6BD3D");
+        internal static readonly Guid Quality = new Guid("418AFB70-F8B8-11CE-AAC6-0020AF0B99A3");
+
+        internal static int Get(Guid page, out DsCAUUID pages)
+        {
+            byte[] clsid = page.ToByteArray();
+            pages = new DsCAUUID { cElems = 1, pElems = Marshal.AllocCoTaskMem(clsid.Length) };
+            Marshal.Copy(clsid, 0, pages.pElems, clsid.Length);
+            return 0;
         }
     }
 

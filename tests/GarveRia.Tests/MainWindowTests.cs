@@ -187,6 +187,23 @@ namespace GarveRia.Tests
             Assert.Equal("Read Lens Correction Property Value Error.", e.Message);
         }
 
+        [Fact]
+        public void PropertyPagesOfTheDeviceAndRenderer()
+        {
+            Ui.WithMainWindow(form =>
+            {
+                DM365 capture = Capture(form);
+                capture.ShowCameraProperty(form.Handle);
+                capture.ShowUacProperty(form.Handle);
+                capture.ShowRendererProperty(form.Handle, capture.VMR9_MJPEG);
+                capture.ShowMjpegPinProperty(form.Handle);
+                capture.ShowH264PinProperty(form.Handle);
+            });
+
+            Exception e = Assert.Throws<Exception>(() => new DM365().ShowCameraProperty(IntPtr.Zero));
+            Assert.Equal("Camera is not initialized yet.", e.Message);
+        }
+
         private static string FirmwareImage(int mark_offset, string mark)
         {
             byte[] image = new byte[3000];
