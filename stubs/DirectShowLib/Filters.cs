@@ -184,7 +184,7 @@ namespace DirectShowLib
         internal virtual void Disconnected() { }
     }
 
-    // A capture device's filter, which has a property page of its own.
+    // A filter with a property page of its own: a capture device's, or the renderer.
     internal class Device : Filter, ISpecifyPropertyPages
     {
         static Device() { Com.Register(); }
@@ -274,13 +274,13 @@ namespace DirectShowLib
     }
 
     // The Video Mixing Renderer 9, windowless: it has no window to draw into here.
-    internal class Renderer : Filter, IVMRFilterConfig9, IVMRWindowlessControl9, IQualProp, ISpecifyPropertyPages
+    internal class Renderer : Device, IVMRFilterConfig9, IVMRWindowlessControl9, IQualProp
     {
         static Renderer() { Com.Register(); }
 
         private bool running;
 
-        internal Renderer() : base(false, Devices.In("VMR Input0")) { }
+        internal Renderer() : base(PropertyPages.Quality, Devices.In("VMR Input0")) { }
 
         public int SetRenderingMode(VMR9Mode Mode) { return 0; }
 
@@ -332,11 +332,6 @@ namespace DirectShowLib
         internal override void Run() { running = true; }
 
         internal override void Stop() { running = false; }
-
-        public int GetPages(out DsCAUUID pPages)
-        {
-            return PropertyPages.Get(PropertyPages.Quality, out pPages);
-        }
     }
 
     // Finds the stream's output once it runs with its input connected; loses it when the input goes.
