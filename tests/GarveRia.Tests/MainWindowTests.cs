@@ -130,6 +130,9 @@ namespace GarveRia.Tests
                 Bitmap frame = Capture(form).GrabAFrame_MJPEG();
                 Assert.Equal(new Size(1280, 720), frame.Size);
                 Assert.Equal(Color.White.ToArgb(), frame.GetPixel(0, 0).ToArgb());
+                // each frame keeps its own pixels
+                Capture(form).GrabAFrame_MJPEG().SetPixel(0, 0, Color.Black);
+                Assert.Equal(Color.White.ToArgb(), frame.GetPixel(0, 0).ToArgb());
                 Bitmap image = DM365.SnapImage(Capture(form).WindowlessCtrl_MJPEG);
                 Assert.Equal(new Size(1280, 720), image.Size);
                 Assert.Equal(Color.White.ToArgb(), image.GetPixel(0, 0).ToArgb());

@@ -303,7 +303,7 @@ namespace BriteRo.DirectShow
             IPin input_pin1 = DsFindPin.ByName(mux, "Input 01");
 
             FilterGraphTools.ConnectFilters(graphBuilder, input_pin, input_pin1, false);
-            Marshal.ReleaseComObject(output_pin);
+            if (output_pin != null) Marshal.ReleaseComObject(output_pin);
             Marshal.ReleaseComObject(input_pin);
             Marshal.ReleaseComObject(input_pin1);
 
@@ -521,13 +521,18 @@ namespace BriteRo.DirectShow
                 }
                 catch 
                 {
+                    m_WantOne = false;
                     System.Runtime.InteropServices.Marshal.FreeCoTaskMem(m_ipBuffer);
                     m_ipBuffer = System.IntPtr.Zero;
                     throw;
                 }
 
-                System.Drawing.Bitmap b = new System.Drawing.Bitmap(width, height, stride,
-                    System.Drawing.Imaging.PixelFormat.Format24bppRgb, m_ipBuffer);
+                // own copy of the pixels: the next Click and Dispose free m_ipBuffer
+                System.Drawing.Bitmap b = new System.Drawing.Bitmap(width, height,
+                    System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                BitmapData data = b.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, b.PixelFormat);
+                CopyMemory(data.Scan0, m_ipBuffer, System.Math.Abs(stride) * height);
+                b.UnlockBits(data);
 
                 return b;
             }
