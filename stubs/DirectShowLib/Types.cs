@@ -10,7 +10,7 @@ namespace DirectShowLib
 
     public enum FilterState { Stopped, Paused, Running }
 
-    public enum EventCode { Complete = 1 }
+    public enum EventCode { Complete = 1, UserAbort = 2, ErrorAbort = 3 }
 
     public enum VMR9Mode { Windowless = 2 }
 

@@ -29,6 +29,17 @@ namespace GarveRia.Tests
                     Ui.AnsweringMessageBoxes(() => capture.BuildPreviewGraph(mjpeg_window.Handle, h264_window.Handle, hd, 0));
                     Assert.True(capture.HasH264Video);
 
+                    // the camera, found on the first pass, joins the graph once
+                    IEnumFilters filters;
+                    Ui.Field<IGraphBuilder>(capture, "graphBuilder").EnumFilters(out filters);
+                    IBaseFilter[] filter = new IBaseFilter[1];
+                    int cameras = 0;
+                    while (filters.Next(1, filter, IntPtr.Zero) == 0)
+                    {
+                        if (DsFindPin.ByName(filter[0], "Capture H.264") != null) cameras++;
+                    }
+                    Assert.Equal(1, cameras);
+
                     capture.Run();
                     Assert.Equal(new Size(1280, 720), capture.GrabAFrame_H264().Size);
 

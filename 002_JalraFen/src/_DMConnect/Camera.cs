@@ -375,6 +375,7 @@ namespace BriteRo.DirectShow
                     camera = FilterGraphTools.AddFilterByDevicePath(graphBuilder, device_path, filter_name_dm365_video);
                     if (camera != null) break;
                 }
+                if (camera != null) break;
 
                 if (camera == null) { System.Threading.Thread.Sleep(5000); }
             }
@@ -914,7 +915,7 @@ namespace BriteRo.DirectShow
                 System.Threading.Thread.Sleep(1000);
                 evt.WaitForCompletion(0, out code);
 
-            } while (code != EventCode.Complete);
+            } while (code != EventCode.Complete && code != EventCode.ErrorAbort && code != EventCode.UserAbort);
 
             control.StopWhenReady();
 
@@ -1045,10 +1046,17 @@ namespace BriteRo.DirectShow
                 FilterGraphTools.ConnectFilters(graphBuilder, pinStPreview, pinDemuxInput, false);
 
                 Run();
-                IPin pinReceiverOutput;
+                IPin pinReceiverOutput = null;
+                int timeout = 0;
 
                 do
                 {
+                    timeout++;
+                    if (timeout >= 120)
+                    {
+                        hasH264Video = false;
+                        break;
+                    }
                     Thread.Sleep(500);
                     pinReceiverOutput = DsFindPin.ByDirection(elecardMpegPushDemux, PinDirection.Output, 0);
                 } 
@@ -1057,7 +1065,7 @@ namespace BriteRo.DirectShow
                 Stop();
 
                 IPin pinDecoderInput = DsFindPin.ByDirection(divxH264Decoder, PinDirection.Input, 0);
-                FilterGraphTools.ConnectFilters(graphBuilder, pinReceiverOutput, pinDecoderInput, false);
+                if (pinReceiverOutput != null) FilterGraphTools.ConnectFilters(graphBuilder, pinReceiverOutput, pinDecoderInput, false);
 
                 Marshal.ReleaseComObject(pinDemuxInput);
                 Marshal.ReleaseComObject(pinCamera);
@@ -1102,10 +1110,17 @@ namespace BriteRo.DirectShow
                 FilterGraphTools.ConnectFilters(graphBuilder, pinCamera, pinDemuxInput, false);
                 Run();
                 
-                IPin pinReceiverOutput;
+                IPin pinReceiverOutput = null;
+                int timeout = 0;
 
                 do
                 {
+                    timeout++;
+                    if (timeout >= 120)
+                    {
+                        hasH264Video = false;
+                        break;
+                    }
                     Thread.Sleep(500);
                     pinReceiverOutput = DsFindPin.ByDirection(elecardMpegPushDemux, PinDirection.Output, 0);
                 }
@@ -1115,7 +1130,7 @@ namespace BriteRo.DirectShow
 
                 IPin pinDecoderInput = DsFindPin.ByDirection(divxH264Decoder, PinDirection.Input, 0);
 
-                FilterGraphTools.ConnectFilters(graphBuilder, pinReceiverOutput, pinDecoderInput, false);
+                if (pinReceiverOutput != null) FilterGraphTools.ConnectFilters(graphBuilder, pinReceiverOutput, pinDecoderInput, false);
 
                 Marshal.ReleaseComObject(sink_h264);
                 Marshal.ReleaseComObject(pinCamera);
@@ -1168,7 +1183,9 @@ namespace BriteRo.DirectShow
                                         );
 
                         ibmp.RotateFlip(RotateFlipType.Rotate180FlipX);
-                        ibmp = new Bitmap(ibmp); // own copy of the pixels: lpCurrImage is freed below
+                        Bitmap copy = new Bitmap(ibmp); // own copy of the pixels: lpCurrImage is freed below
+                        ibmp.Dispose();
+                        ibmp = copy;
                     }
                 }
                 catch (Exception ex)
@@ -1681,7 +1698,7 @@ namespace BriteRo.DirectShow
 
             for (int i = 0; i < max; i++)
             {
-                progress_bar.Increment(2);
+                progress_bar.Increment(1);
                 unsafe
                 {
                     fixed (byte* ptr = packets[i])
