@@ -67,6 +67,10 @@ namespace BriteRo.DirectShow
 
             IBaseFilter filter = (IBaseFilter)source;
             int hr = graph_builder.AddFilter(filter, name);
+            if (hr < 0)
+            {
+                Marshal.ReleaseComObject(filter);
+            }
             DsError.ThrowExceptionForHR(hr);
 
             return filter;
