@@ -386,6 +386,7 @@ namespace GarveRia
 
                 //start streaming
                 capture.Run();
+                button_Start_Stop.Text = "停止";
 
                 FrameRate_Timer.Start();
                 EnableAllButtons();
@@ -411,8 +412,9 @@ namespace GarveRia
 
                 MjpegVideoForm.DesktopLocation = new Point(this.Left, this.Bottom);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
                 Close();
             }
         }
@@ -429,6 +431,7 @@ namespace GarveRia
             {
                 MessageBox.Show(exp.Message);
                 this.Close();
+                return;
             }
 
             label2.Text = "App Ver: " + Application.ProductVersion.ToString();
@@ -660,6 +663,7 @@ namespace GarveRia
                 }
 
             }
+            openFileDialog.Dispose();
         }
 
         private void button_FileSys_Update_Click(object sender, EventArgs e)
@@ -685,6 +689,7 @@ namespace GarveRia
                 }
 
             }
+            openFileDialog.Dispose();
         }
 
         private void FrameRate_Tick(object sender, EventArgs e)
