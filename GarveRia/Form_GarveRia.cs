@@ -33,7 +33,7 @@ namespace GarveRia
         private System.Windows.Forms.Label label3;
         private System.Windows.Forms.Label label4;
         private System.Windows.Forms.Timer StartDevice_Timer;
-        private FormMJEPGVideo MjpegVideoForm;
+        private FormMJPEGVideo MjpegVideoForm;
         protected override void Dispose(bool disposing)
         {
             if (disposing)
@@ -311,7 +311,7 @@ namespace GarveRia
         private void BuildPreviews(DirectShowLib.VideoInfoHeader info_header)
         {
             //build the form of the mjpeg video
-            MjpegVideoForm = new FormMJEPGVideo();
+            MjpegVideoForm = new FormMJPEGVideo();
             MjpegVideoForm.Owner = this;
 
             DisableAllButtons();

@@ -10,7 +10,7 @@ namespace GarveRia
     /// <summary>
     /// Summary description for FormMJPEGVideo.
     /// </summary>
-    public class FormMJEPGVideo : System.Windows.Forms.Form
+    public class FormMJPEGVideo : System.Windows.Forms.Form
     {
         private const int WM_SIZING = 532;
         private const int WMSZ_LEFT = 1;
@@ -89,18 +89,18 @@ namespace GarveRia
             this.ClientSize = new System.Drawing.Size(406, 236);
             this.ControlBox = false;
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.SizableToolWindow;
-            this.Name = "FormMJEPGVideo";
+            this.Name = "FormMJPEGVideo";
             this.ShowIcon = false;
             this.ShowInTaskbar = false;
-            this.Paint += new System.Windows.Forms.PaintEventHandler(this.FormMJEPGVideo_Paint);
-            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FormMJEPGVideo_MouseDown);
-            this.Resize += new System.EventHandler(this.FormMJEPGVideo_Resize);
+            this.Paint += new System.Windows.Forms.PaintEventHandler(this.FormMJPEGVideo_Paint);
+            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FormMJPEGVideo_MouseDown);
+            this.Resize += new System.EventHandler(this.FormMJPEGVideo_Resize);
             this.ResumeLayout(false);
 
         }
 		#endregion
 
-        public FormMJEPGVideo()
+        public FormMJPEGVideo()
         {
             //
             // Required for Windows Form Designer support
@@ -183,7 +183,7 @@ namespace GarveRia
             base.WndProc(ref m);            
         }
 
-        private void FormMJEPGVideo_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
+        private void FormMJPEGVideo_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
         {
             FormGarveRia form = this.Owner as FormGarveRia;
 
@@ -196,7 +196,7 @@ namespace GarveRia
         
         }
 
-        private void FormMJEPGVideo_Resize(object sender, System.EventArgs e)
+        private void FormMJPEGVideo_Resize(object sender, System.EventArgs e)
         {
                         
             FormGarveRia form = this.Owner as FormGarveRia;
@@ -209,7 +209,7 @@ namespace GarveRia
             }
         }
 
-        private void FormMJEPGVideo_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
+        private void FormMJPEGVideo_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
             if (e.Clicks == 1)
             {

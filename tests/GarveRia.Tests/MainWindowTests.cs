@@ -76,14 +76,14 @@ namespace GarveRia.Tests
             });
         }
 
-        private static Rectangle Sizing(FormMJEPGVideo preview, int edge, Rectangle window)
+        private static Rectangle Sizing(FormMJPEGVideo preview, int edge, Rectangle window)
         {
-            IntPtr rect = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(FormMJEPGVideo.RECT)));
+            IntPtr rect = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(FormMJPEGVideo.RECT)));
             try
             {
-                Marshal.StructureToPtr(new FormMJEPGVideo.RECT { Left = window.Left, Top = window.Top, Right = window.Right, Bottom = window.Bottom }, rect, false);
+                Marshal.StructureToPtr(new FormMJPEGVideo.RECT { Left = window.Left, Top = window.Top, Right = window.Right, Bottom = window.Bottom }, rect, false);
                 Ui.Call(preview, "WndProc", Message.Create(preview.Handle, 532, (IntPtr)edge, rect));
-                FormMJEPGVideo.RECT sized = (FormMJEPGVideo.RECT)Marshal.PtrToStructure(rect, typeof(FormMJEPGVideo.RECT));
+                FormMJPEGVideo.RECT sized = (FormMJPEGVideo.RECT)Marshal.PtrToStructure(rect, typeof(FormMJPEGVideo.RECT));
                 return Rectangle.FromLTRB(sized.Left, sized.Top, sized.Right, sized.Bottom);
             }
             finally
@@ -97,7 +97,7 @@ namespace GarveRia.Tests
         {
             Ui.WithMainWindow(form =>
             {
-                FormMJEPGVideo preview = Ui.Preview(form);
+                FormMJPEGVideo preview = Ui.Preview(form);
                 int frame_width = Ui.Field<int>(preview, "iFrameWidth");
                 int frame_height = Ui.Field<int>(preview, "iFrameHeight");
 

@@ -78,16 +78,16 @@ namespace GarveRia.Tests
             return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
         }
 
-        internal static FormMJEPGVideo Preview(FormGarveRia form)
+        internal static FormMJPEGVideo Preview(FormGarveRia form)
         {
-            return Field<FormMJEPGVideo>(form, "MjpegVideoForm");
+            return Field<FormMJPEGVideo>(form, "MjpegVideoForm");
         }
 
         // The client size that the program gave the preview: Mono draws a caption on a tool window
         // without control box or text, which Windows leaves off, so its ClientSize comes out shorter.
         internal static Size PreviewClientSize(FormGarveRia form)
         {
-            FormMJEPGVideo preview = Preview(form);
+            FormMJPEGVideo preview = Preview(form);
             return preview.Size - new Size(Field<int>(preview, "iFrameWidth"), Field<int>(preview, "iFrameHeight"));
         }
 
