@@ -248,24 +248,24 @@ namespace BriteRo.DirectShow
                 IPin pinGrabberOutput = DsFindPin.ByName(sampleGrabber_mjpeg, "Output");
                 IPin pinVMR9 = DsFindPin.ByName(vmr9_mjpeg, "VMR Input0");
 
-                IAMStreamConfig i420Interface = (pinOutput as IAMStreamConfig);
+                IAMStreamConfig streamConfig = (pinOutput as IAMStreamConfig);
 
                 // create media type and get available resolutions of this pin
                 {
-                    int minCount;
-                    int maxCount;
+                    int count;
+                    int size;
 
                     IntPtr capabilities = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(VideoStreamConfigCaps)));
 
-                    i420Interface.GetNumberOfCapabilities(out minCount, out maxCount);
+                    streamConfig.GetNumberOfCapabilities(out count, out size);
 
                     // populate video info
                     listMjpegVideoInfo = new List<VideoInfoHeader>();
 
-                    for (int counter = 0; counter < minCount; counter++)
+                    for (int counter = 0; counter < count; counter++)
                     {
                         mediaType = new AMMediaType();
-                        i420Interface.GetStreamCaps(counter, out mediaType, capabilities);
+                        streamConfig.GetStreamCaps(counter, out mediaType, capabilities);
                         VideoInfoHeader viHeader = (VideoInfoHeader)Marshal.PtrToStructure(mediaType.formatPtr, typeof(VideoInfoHeader));
                        
                         if( viHeader.BmiHeader.Width > 0 && viHeader.BmiHeader.Height > 0 )
@@ -283,16 +283,16 @@ namespace BriteRo.DirectShow
                         }
                     }
                    
-                    for (int counter = 0; counter < minCount; counter++)
+                    for (int counter = 0; counter < count; counter++)
                     {
                         mediaType = new AMMediaType();
-                        i420Interface.GetStreamCaps(counter, out mediaType, capabilities);
+                        streamConfig.GetStreamCaps(counter, out mediaType, capabilities);
                         VideoInfoHeader viHeader = (VideoInfoHeader)Marshal.PtrToStructure(mediaType.formatPtr, typeof(VideoInfoHeader));
                         if (viHeader.BmiHeader.Width == target_video_header.BmiHeader.Width
                             && viHeader.BmiHeader.Height == target_video_header.BmiHeader.Height
                             && viHeader.AvgTimePerFrame == target_video_header.AvgTimePerFrame)
                         {
-                            i420Interface.SetFormat(mediaType);
+                            streamConfig.SetFormat(mediaType);
                             break;
                         }
                         DsUtils.FreeAMMediaType(mediaType);
@@ -446,24 +446,24 @@ namespace BriteRo.DirectShow
                 IPin pinGrabberOutput = DsFindPin.ByName(sampleGrabber_mjpeg, "Output");
                 IPin pinVMR9 = DsFindPin.ByName(vmr9_mjpeg, "VMR Input0");
 
-                IAMStreamConfig i420Interface = (pinOutput as IAMStreamConfig);
+                IAMStreamConfig streamConfig = (pinOutput as IAMStreamConfig);
 
                 // create media type and get available resolutions of this pin
                 {
-                    int minCount;
-                    int maxCount;
+                    int count;
+                    int size;
 
                     IntPtr capabilities = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(VideoStreamConfigCaps)));
 
-                    i420Interface.GetNumberOfCapabilities(out minCount, out maxCount);
+                    streamConfig.GetNumberOfCapabilities(out count, out size);
 
                     // populate video info
                     listMjpegVideoInfo = new List<VideoInfoHeader>();
 
-                    for (int counter = 0; counter < minCount; counter++)
+                    for (int counter = 0; counter < count; counter++)
                     {
                         mediaType = new AMMediaType();
-                        i420Interface.GetStreamCaps(counter, out mediaType, capabilities);
+                        streamConfig.GetStreamCaps(counter, out mediaType, capabilities);
                         VideoInfoHeader viHeader = (VideoInfoHeader)Marshal.PtrToStructure(mediaType.formatPtr, typeof(VideoInfoHeader));
                        
                         if( viHeader.BmiHeader.Width > 0 && viHeader.BmiHeader.Height > 0 
@@ -486,16 +486,16 @@ namespace BriteRo.DirectShow
                         }
                     }
 
-                    for (int counter = 0; counter < minCount; counter++)
+                    for (int counter = 0; counter < count; counter++)
                     {
                         mediaType = new AMMediaType();
-                        i420Interface.GetStreamCaps(counter, out mediaType, capabilities);
+                        streamConfig.GetStreamCaps(counter, out mediaType, capabilities);
                         VideoInfoHeader viHeader = (VideoInfoHeader)Marshal.PtrToStructure(mediaType.formatPtr, typeof(VideoInfoHeader));
                         if (viHeader.BmiHeader.Width == target_video_header.BmiHeader.Width
                             && viHeader.BmiHeader.Height == target_video_header.BmiHeader.Height
                             && viHeader.AvgTimePerFrame == target_video_header.AvgTimePerFrame)
                         {
-                            i420Interface.SetFormat(mediaType);
+                            streamConfig.SetFormat(mediaType);
                             break;
                         }
                         DsUtils.FreeAMMediaType(mediaType);
@@ -1026,7 +1026,7 @@ namespace BriteRo.DirectShow
                 IPin pinDemuxInput = DsFindPin.ByName(elecardMpegPushDemux, "Input");
 
                 // dump
-                IPin pinEltInput = DsFindPin.ByDirection(dump_h264, PinDirection.Input, 0);
+                IPin pinDumpInput = DsFindPin.ByDirection(dump_h264, PinDirection.Input, 0);
 
                 // smart tee
                 IPin pinStInput = DsFindPin.ByName(smartTee_h264, "Input");
@@ -1042,11 +1042,11 @@ namespace BriteRo.DirectShow
                 graphBuilder.Disconnect(pinDemuxInput);
 
                 FilterGraphTools.ConnectFilters(graphBuilder, pinCamera, pinStInput, false);
-                FilterGraphTools.ConnectFilters(graphBuilder, pinStCapture, pinEltInput, false);
+                FilterGraphTools.ConnectFilters(graphBuilder, pinStCapture, pinDumpInput, false);
                 FilterGraphTools.ConnectFilters(graphBuilder, pinStPreview, pinDemuxInput, false);
 
                 Run();
-                IPin pinReceiverOutput = null;
+                IPin pinDemuxOutput = null;
                 int timeout = 0;
 
                 do
@@ -1058,22 +1058,22 @@ namespace BriteRo.DirectShow
                         break;
                     }
                     Thread.Sleep(500);
-                    pinReceiverOutput = DsFindPin.ByDirection(elecardMpegPushDemux, PinDirection.Output, 0);
+                    pinDemuxOutput = DsFindPin.ByDirection(elecardMpegPushDemux, PinDirection.Output, 0);
                 } 
-                while (pinReceiverOutput == null);
+                while (pinDemuxOutput == null);
 
                 Stop();
 
                 IPin pinDecoderInput = DsFindPin.ByDirection(divxH264Decoder, PinDirection.Input, 0);
-                if (pinReceiverOutput != null) FilterGraphTools.ConnectFilters(graphBuilder, pinReceiverOutput, pinDecoderInput, false);
+                if (pinDemuxOutput != null) FilterGraphTools.ConnectFilters(graphBuilder, pinDemuxOutput, pinDecoderInput, false);
 
                 Marshal.ReleaseComObject(pinDemuxInput);
                 Marshal.ReleaseComObject(pinCamera);
-                Marshal.ReleaseComObject(pinEltInput);
+                Marshal.ReleaseComObject(pinDumpInput);
                 Marshal.ReleaseComObject(pinStInput);
                 Marshal.ReleaseComObject(pinStPreview);
                 Marshal.ReleaseComObject(pinStCapture);
-                if (pinReceiverOutput != null) Marshal.ReleaseComObject(pinReceiverOutput);
+                if (pinDemuxOutput != null) Marshal.ReleaseComObject(pinDemuxOutput);
                 Marshal.ReleaseComObject(pinDecoderInput);
             }
 
@@ -1091,7 +1091,7 @@ namespace BriteRo.DirectShow
                 IPin pinStInput = DsFindPin.ByName(smartTee_h264, "Input");
                 IPin pinStPreview = DsFindPin.ByName(smartTee_h264, "Preview");
                 IPin pinStCapture = DsFindPin.ByName(smartTee_h264, "Capture");
-                IPin pinEltInput = DsFindPin.ByDirection(dump_h264, PinDirection.Input, 0);
+                IPin pinDumpInput = DsFindPin.ByDirection(dump_h264, PinDirection.Input, 0);
 
                 // Demux
                 IPin pinDemuxInput = DsFindPin.ByName(elecardMpegPushDemux, "Input");
@@ -1100,7 +1100,7 @@ namespace BriteRo.DirectShow
                 graphBuilder.Disconnect(pinStInput);
                 graphBuilder.Disconnect(pinStPreview);
                 graphBuilder.Disconnect(pinStCapture);
-                graphBuilder.Disconnect(pinEltInput);
+                graphBuilder.Disconnect(pinDumpInput);
                 graphBuilder.Disconnect(pinDemuxInput);
 
                 graphBuilder.RemoveFilter(dump_h264);
@@ -1110,7 +1110,7 @@ namespace BriteRo.DirectShow
                 FilterGraphTools.ConnectFilters(graphBuilder, pinCamera, pinDemuxInput, false);
                 Run();
                 
-                IPin pinReceiverOutput = null;
+                IPin pinDemuxOutput = null;
                 int timeout = 0;
 
                 do
@@ -1122,24 +1122,24 @@ namespace BriteRo.DirectShow
                         break;
                     }
                     Thread.Sleep(500);
-                    pinReceiverOutput = DsFindPin.ByDirection(elecardMpegPushDemux, PinDirection.Output, 0);
+                    pinDemuxOutput = DsFindPin.ByDirection(elecardMpegPushDemux, PinDirection.Output, 0);
                 }
-                while (pinReceiverOutput == null);
+                while (pinDemuxOutput == null);
 
                 Stop();
 
                 IPin pinDecoderInput = DsFindPin.ByDirection(divxH264Decoder, PinDirection.Input, 0);
 
-                if (pinReceiverOutput != null) FilterGraphTools.ConnectFilters(graphBuilder, pinReceiverOutput, pinDecoderInput, false);
+                if (pinDemuxOutput != null) FilterGraphTools.ConnectFilters(graphBuilder, pinDemuxOutput, pinDecoderInput, false);
 
                 Marshal.ReleaseComObject(sink_h264);
                 Marshal.ReleaseComObject(pinCamera);
                 Marshal.ReleaseComObject(pinStInput);
                 Marshal.ReleaseComObject(pinStPreview);
                 Marshal.ReleaseComObject(pinStCapture);
-                Marshal.ReleaseComObject(pinEltInput);
+                Marshal.ReleaseComObject(pinDumpInput);
                 Marshal.ReleaseComObject(pinDemuxInput);
-                if (pinReceiverOutput != null) Marshal.ReleaseComObject(pinReceiverOutput);
+                if (pinDemuxOutput != null) Marshal.ReleaseComObject(pinDemuxOutput);
                 Marshal.ReleaseComObject(pinDecoderInput);
 
                 Run();
@@ -1694,7 +1694,7 @@ namespace BriteRo.DirectShow
 
             // send kernel image to dm365
             int property_val = 0;
-            long playful;
+            long length_returned;
 
             for (int i = 0; i < max; i++)
             {
@@ -1705,7 +1705,7 @@ namespace BriteRo.DirectShow
                     {
                         for (int j = 0; j < 100; j++)
                         {
-                            write_to_uvc_extension(camera, 14, (IntPtr)ptr, packets[i].Length, out playful);
+                            write_to_uvc_extension(camera, 14, (IntPtr)ptr, packets[i].Length, out length_returned);
 
                             for (int k = 0; k < 50; k++)
                             {
@@ -1831,7 +1831,7 @@ namespace BriteRo.DirectShow
 
             // send file system to dm365
             int property_val = 0;
-            long playful;
+            long length_returned;
 
             for (int i = 0; i < max; i++)
             {
@@ -1842,7 +1842,7 @@ namespace BriteRo.DirectShow
                     {
                         for (int j = 0; j < 3; j++)
                         {
-                            write_to_uvc_extension(camera, 14, (IntPtr)ptr, packets[i].Length, out playful);
+                            write_to_uvc_extension(camera, 14, (IntPtr)ptr, packets[i].Length, out length_returned);
 
                             for (int k = 0; k < 50; k++)
                             {
