@@ -175,7 +175,7 @@ namespace BriteRo.DirectShow
             int rc;
 
             for (int i = 0; i < 5; i++) {
-                camera = FilterGraphTools.AddFilterByDevicePath2(graphBuilder, FilterCategory.VideoInputDevice, dm365_device_path);
+                camera = FilterGraphTools.AddFilterByPartialDevicePath(graphBuilder, FilterCategory.VideoInputDevice, dm365_device_path);
                 if (camera != null) break;
 
                 if (camera == null) { System.Threading.Thread.Sleep(5000); }

@@ -36,7 +36,7 @@ namespace BriteRo.DirectShow
             return AddDevice(graph_builder, device, name);
         }
 
-        public static IBaseFilter AddFilterByDevicePath2(IGraphBuilder graph_builder, Guid category, string part_of_path)
+        public static IBaseFilter AddFilterByPartialDevicePath(IGraphBuilder graph_builder, Guid category, string part_of_path)
         {
             DsDevice device = FindDevice(category,
                 d => d.DevicePath.IndexOf(part_of_path, StringComparison.OrdinalIgnoreCase) >= 0);
