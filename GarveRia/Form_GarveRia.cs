@@ -336,7 +336,7 @@ namespace GarveRia
                 for (int index = 0; index < capture.ListMjpegVideoInfo.Count; index++)
                 {
                     DirectShowLib.VideoInfoHeader info =
-                        (DirectShowLib.VideoInfoHeader)capture.ListMjpegVideoInfo[index];
+                        capture.ListMjpegVideoInfo[index];
                     StringBuilder descr = new StringBuilder();
                     descr.Append(info.BmiHeader.Width);
                     descr.Append("X");
@@ -434,7 +434,7 @@ namespace GarveRia
                 return;
             }
 
-            label2.Text = "App Ver: " + Application.ProductVersion.ToString();
+            label2.Text = "App Ver: " + Application.ProductVersion;
 
             StartDevice_Timer.Start();
         }

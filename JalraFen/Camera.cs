@@ -355,7 +355,7 @@ namespace BriteRo.DirectShow
 
             if (windowlessCtrl_mjpeg != null)
             {
-                Marshal.ReleaseComObject(windowlessCtrl_mjpeg); ;
+                Marshal.ReleaseComObject(windowlessCtrl_mjpeg);
                 windowlessCtrl_mjpeg = null;
             }
 

@@ -162,8 +162,7 @@ namespace BriteRo.DirectShow
             int hr = windowless_ctrl.GetNativeVideoSize(out w, out h, out ar_x, out ar_y);
             DsError.ThrowExceptionForHR(hr);
 
-            Size sz = new Size(w, h);
-            return sz;
+            return new Size(w, h);
         }
 
         public void ResizeVideoWindow(Rectangle r, IVMRWindowlessControl9 windowless_ctrl)
