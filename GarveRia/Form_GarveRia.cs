@@ -575,9 +575,9 @@ namespace GarveRia
                 framerate = 333333;
 
             if (Int32.Parse(resolution[0]) == 720)
-                MjpegVideoForm.Prop_VidRes = 0;     //SD 480p
+                MjpegVideoForm.Prop_VidRes = (int)FormMJPEGVideo.VidRes.Res480;     //SD 480p
             else
-                MjpegVideoForm.Prop_VidRes = 1;     //HD 720p
+                MjpegVideoForm.Prop_VidRes = (int)FormMJPEGVideo.VidRes.Res720;     //HD 720p
 
             if (capture.CurrentMjpegVideoInfo.BmiHeader.Width != width ||
                 capture.CurrentMjpegVideoInfo.BmiHeader.Height != height ||

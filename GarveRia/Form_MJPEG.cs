@@ -35,7 +35,7 @@ namespace GarveRia
             public int Bottom;
         }
 
-        private enum VidRes
+        internal enum VidRes
         {
             Res480 = 0,
             Res720 = 1            
