@@ -396,12 +396,7 @@ namespace GarveRia
                     capture.GetNativeVideoSizeAtRenderer(
                     capture.WindowlessCtrl_MJPEG);
 
-                int width = MjpegVideoForm.ClientSize.Width +
-                    iWindowedFormSize.Width - MjpegVideoForm.ClientSize.Width;
-                int height = MjpegVideoForm.ClientSize.Height +
-                    iWindowedFormSize.Height - MjpegVideoForm.ClientSize.Height;
-
-                MjpegVideoForm.ClientSize = new Size(width, height);
+                MjpegVideoForm.ClientSize = iWindowedFormSize;
 
                 //mvc video should redraw video preview region
                 capture.ResizeVideoWindow(
@@ -505,10 +500,7 @@ namespace GarveRia
                 capture.GetNativeVideoSizeAtRenderer(
                 capture.WindowlessCtrl_MJPEG);
 
-            int width = ClientSize.Width + iWindowedFormSize.Width - ClientSize.Width;
-            int height = ClientSize.Height + iWindowedFormSize.Height - ClientSize.Height;
-
-            MjpegVideoForm.ClientSize = new Size(width, height);
+            MjpegVideoForm.ClientSize = iWindowedFormSize;
 
             capture.ResizeVideoWindow(
                 MjpegVideoForm.ClientRectangle,

@@ -563,7 +563,7 @@ namespace BriteRo.DirectShow
             private System.Threading.ManualResetEvent m_PictureReady; 
             private bool m_WantOne;
 
-            // 'dimensions of the image, calculated once in constructor
+            // dimensions of the image, calculated once in constructor
             private int width;
             private int height;
             private int stride;
